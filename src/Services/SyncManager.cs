@@ -16,6 +16,7 @@ public sealed class SyncManager(ApiClient api, PlayerStorage storage, AssetCache
     {
         JsonObject payload;
         bool payloadChanged;
+        var statusBefore = LastStatus;
         try
         {
             (payload, payloadChanged) = await FetchScreenPayloadAsync(forceFull, cancellationToken).ConfigureAwait(false);
@@ -42,7 +43,7 @@ public sealed class SyncManager(ApiClient api, PlayerStorage storage, AssetCache
         if (!ManifestBuilder.HasPlayableContent(payload))
         {
             if (JsonHelpers.GetBool(payload, "clearData")) LastStatus = "Playlist cleared. Waiting for playlist content.";
-            else LastStatus = ManifestBuilder.IsLinkedScreen(payload) ? "Screen linked. Waiting for playlist content." : "Screen not enabled yet.";
+            else LastStatus = ManifestBuilder.IsLinkedScreen(payload) ? "Screen linked. Waiting for playlist content." : (LastStatus == statusBefore ? "" : LastStatus + " ") + "Screen not enabled yet.";
             return payload;
         }
 
@@ -118,12 +119,12 @@ public sealed class SyncManager(ApiClient api, PlayerStorage storage, AssetCache
         }
     }
 
-    private static string LocalIpAddress()
+    private string LocalIpAddress()
     {
         try
         {
             using var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
-            socket.Connect("8.8.8.8", 80);
+            socket.Connect(new Uri(config.ServerUrl).Host, 80);
             return (socket.LocalEndPoint as IPEndPoint)?.Address.ToString() ?? "";
         }
         catch
