@@ -34,8 +34,7 @@ while (!stop.IsCancellationRequested)
     }
     catch (Exception)
     {
-        // LastStatus already says why; the next sync fetches everything again.
-        forceFull = true;
+        // LastStatus already says why; the next sync tries again.
     }
 
     if (stop.IsCancellationRequested) break;

@@ -78,6 +78,8 @@ public sealed class ReportQueue(PlayerStorage storage, ApiClient api, string cod
             }
         }
 
+        var current = storage.ReadReportQueue();
+        for (var added = queue.Count; added < current.Count; added++) remaining.Add(current[added]?.DeepClone());
         storage.WriteReportQueue(remaining);
         return flushed;
     }

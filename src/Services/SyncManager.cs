@@ -60,6 +60,8 @@ public sealed class SyncManager(ApiClient api, PlayerStorage storage, AssetCache
             LastError = exc.Message;
             LastStatus = "Content download failed: " + exc.Message;
             storage.ClearPendingManifest();
+            LastPayload = null;
+            storage.ClearLastScreenPayload();
             throw;
         }
     }

@@ -133,6 +133,11 @@ public sealed class PlayerTests : IDisposable
         Assert.StartsWith("Content download failed:", _sync.LastStatus);
         Assert.True(JsonNode.DeepEquals(active, _storage.ReadActiveManifest()));
         Assert.False(File.Exists(Path.Combine(_dataDir, "pending_manifest.json")));
+
+        // The file is back while the payload stays the same: the next plain sync fetches the new content.
+        _server.Answer = (path, _) => path.StartsWith("/view-screen/") ? (200, _screen) : (200, "bytes");
+        Assert.NotNull(await _sync.SyncOnceAsync(CancellationToken.None));
+        Assert.Equal("Content synced and ready.", _sync.LastStatus);
     }
 
     [Fact]
@@ -196,9 +201,15 @@ public sealed class PlayerTests : IDisposable
     public async Task QuestionAnswerIsFlushedToItsScreen()
     {
         _reports.QueueQuestionAnswer("Did you like it?", "yes");
+        _server.Answer = (_, _) =>
+        {
+            _reports.QueueImpressions([new JsonObject { ["id"] = 9 }]);
+            return (200, "{}");
+        };
 
         Assert.Equal(1, await _reports.FlushAsync(CancellationToken.None));
 
+        Assert.Single(_storage.ReadReportQueue());
         var (path, body) = Assert.Single(_server.Calls);
         Assert.Equal($"/question-answer/{_storage.ReadCode()}", path);
         Assert.Equal("""{"question":"Did you like it?","answer":"yes"}""", body!.ToJsonString());
