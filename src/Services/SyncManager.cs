@@ -125,7 +125,7 @@ public sealed class SyncManager(ApiClient api, PlayerStorage storage, AssetCache
     {
         try
         {
-            using var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+            using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             socket.Connect(new Uri(config.ServerUrl).Host, 80);
             return (socket.LocalEndPoint as IPEndPoint)?.Address.ToString() ?? "";
         }
